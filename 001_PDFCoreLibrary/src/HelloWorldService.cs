@@ -1,0 +1,13 @@
+namespace PDFCoreLibrary
+{
+    public class HelloWorldService
+    {
+        /// <summary>
+        /// Returns a fixed greeting string.
+        /// </summary>
+        public string GetHelloWorld()
+        {
+            return "Hello World from DLL!";
+        }
+    }
+}
