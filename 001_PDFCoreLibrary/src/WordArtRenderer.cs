@@ -631,7 +631,7 @@ namespace PDFCoreLibrary
             byte r = (byte)(color.R + (255 - color.R) * t);
             byte g = (byte)(color.G + (255 - color.G) * t);
             byte b = (byte)(color.B + (255 - color.B) * t);
-            return XColor.FromArgb(color.A, r, g, b);
+            return XColor.FromArgb((int)(color.A * 255), r, g, b);
         }
 
         private static XColor ApplyShade(XColor color, int shadeValue)
@@ -643,7 +643,7 @@ namespace PDFCoreLibrary
             byte r = (byte)(color.R * (1 - s));
             byte g = (byte)(color.G * (1 - s));
             byte b = (byte)(color.B * (1 - s));
-            return XColor.FromArgb(color.A, r, g, b);
+            return XColor.FromArgb((int)(color.A * 255), r, g, b);
         }
 
         // ---------------- VML fallback ----------------
