@@ -389,11 +389,11 @@ namespace PDFCoreLibrary
             // Draw paragraph-level borders (top/bottom)
             var (pTop, pBottom) = GetEffectiveParagraphBorders(paragraph, wordDoc);
 
-            // A top border is drawn only when colour, size and theme colour are all set. A border
-            // that has only a hex colour or only a theme colour is skipped.
-            if (pTop != null && pTop.Color != null && pTop.Size != null && pTop.ThemeColor != null)
+            // A top border is drawn unless it is "none"; PenFromBorder copes with a missing size,
+            // hex colour or theme colour.
+            if (pTop != null && pTop.Val?.Value != BorderValues.None)
             {
-                var pen = PenFromBorder(pTop.Color, pTop.Size, pTop.ThemeColor);
+                var pen = PenFromBorder(pTop.Color, pTop.Size, pTop.ThemeColor?.Value);
                 if (pen != null)
                 {
                     // Draw a horizontal line just above the paragraph text.
@@ -407,12 +407,14 @@ namespace PDFCoreLibrary
                 }
             }
 
-            // Handle hyperlinks
-            if (!useSegmentAlignment)
+            // Runs (text, comments, images and shapes) and hyperlinks, in document order
+            var runsToProcess = useSegmentAlignment
+                ? paragraph.Descendants<Run>().Cast<OpenXmlElement>()
+                : paragraph.Elements().Where(e => e is Run || e is Hyperlink);
+
+            foreach (var child in runsToProcess)
             {
-                // Hyperlinks are drawn before any of the paragraph's plain runs, so their text
-                // appears at the start of the line whatever its place in the paragraph.
-                foreach (var hyperlink in paragraph.Elements<Hyperlink>())
+                if (child is Hyperlink hyperlink)
                 {
                     string? url = null;
 
@@ -429,22 +431,22 @@ namespace PDFCoreLibrary
                         url = "#" + hyperlink.Anchor.Value;
                     }
 
-                    string text = string.Concat(hyperlink.Descendants<DocumentFormat.OpenXml.Wordprocessing.Text>().Select(t => t.Text));
+                    string linkText = string.Concat(hyperlink.Descendants<DocumentFormat.OpenXml.Wordprocessing.Text>().Select(t => t.Text));
 
-                    if (!string.IsNullOrEmpty(text) && !string.IsNullOrEmpty(url))
+                    if (!string.IsNullOrEmpty(linkText) && !string.IsNullOrEmpty(url))
                     {
                         var font = regularFont;
-                        XSize size = gfx.MeasureString(text, font);
+                        XSize size = gfx.MeasureString(linkText, font);
 
-                        gfx.DrawString(text, font, XBrushes.Blue, new XPoint(updatedX, updatedY));
+                        gfx.DrawString(linkText, font, XBrushes.Blue, new XPoint(updatedX, updatedY));
                         gfx.DrawLine(XPens.Blue, updatedX, updatedY + 1, updatedX + size.Width, updatedY + 1);
 
                         // The annotation rectangle is flipped from top-down drawing coordinates to
                         // PDF's bottom-up space. For example, on an 842 pt page, a baseline at y =
-                        // 100 becomes 742, and the box spans from 742 minus the font height up to
-                        // 742.
+                        // 100 becomes 742, and the box spans from just below it (the descent) up
+                        // one font height, over the drawn text.
                         double adjustedY = page.Height.Point - (updatedY); // PDF coordinates are bottom-up
-                        XRect linkRect = new XRect(updatedX, adjustedY - font.Height, size.Width, font.Height);
+                        XRect linkRect = new XRect(updatedX, adjustedY - ApproxDescent(font), size.Width, font.Height);
 
                         PdfRectangle rect = new PdfRectangle(linkRect);
                         PdfLinkAnnotation linkAnnotation = new PdfLinkAnnotation
@@ -471,16 +473,11 @@ namespace PDFCoreLibrary
 
                         updatedX += size.Width;
                     }
+                    continue;
                 }
-            }
 
-            // Runs (text, comments, images and shapes)
-            var runsToProcess = useSegmentAlignment
-                ? paragraph.Descendants<Run>()
-                : paragraph.Elements<Run>();
+                var run = (Run)child;
 
-            foreach (var run in runsToProcess)
-            {
                 // Handle explicit breaks
                 if (run.Elements<Break>().Any())
                 {
@@ -822,9 +819,9 @@ namespace PDFCoreLibrary
                 yPosition = updatedY + baseLineHeight + 6 + spacingAfter;
 
             // Draw bottom border if present
-            if (pBottom != null && pBottom.Color != null && pBottom.Size != null && pBottom.ThemeColor != null)
+            if (pBottom != null && pBottom.Val?.Value != BorderValues.None)
             {
-                var pen = PenFromBorder(pBottom.Color, pBottom.Size, pBottom.ThemeColor);
+                var pen = PenFromBorder(pBottom.Color, pBottom.Size, pBottom.ThemeColor?.Value);
                 if (pen != null)
                 {
                     double startX = DefaultMargin;

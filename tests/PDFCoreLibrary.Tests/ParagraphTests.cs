@@ -1,0 +1,54 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using PdfSharp.Pdf;
+using Xunit;
+
+namespace PDFCoreLibrary.Tests
+{
+    public class ParagraphTests
+    {
+        private static string Border(string side, string val) =>
+            $"<w:{side} w:val=\"{val}\" w:sz=\"12\" w:space=\"1\" w:color=\"0000FF\"/>";
+
+        [Fact]
+        public void TopAndBottomBordersAreDrawnAcrossTheMargins()
+        {
+            string content = Docx.Content(Docx.Paragraph("Boxed", $"<w:pBdr>{Border("top", "single")}{Border("bottom", "single")}</w:pBdr>"));
+
+            Assert.Contains("1.5 w", content);
+            Assert.Contains("0 0 1 RG", content);
+            Assert.Equal(2, Regex.Matches(content, @"50 [\d.]+ m\n545 [\d.]+ l\nS").Count);
+        }
+
+        [Fact]
+        public void NoneBordersDrawNothing()
+        {
+            string content = Docx.Content(Docx.Paragraph("Plain", $"<w:pBdr>{Border("top", "none")}{Border("bottom", "none")}</w:pBdr>"));
+
+            Assert.DoesNotContain(" l\n", content);
+        }
+
+        [Fact]
+        public void HyperlinkIsDrawnInPlaceWithItsLinkOverTheText()
+        {
+            string docx = Docx.Create(
+                "<w:p><w:r><w:t xml:space=\"preserve\">Visit </w:t></w:r><w:hyperlink r:id=\"{id}\"><w:r><w:t>our site</w:t></w:r></w:hyperlink>" +
+                "<w:r><w:t xml:space=\"preserve\"> for details.</w:t></w:r></w:p>",
+                extra: main => main.AddHyperlinkRelationship(new Uri("https://example.org/report"), true).Id);
+            var page = Docx.Convert(docx).Pages[0];
+            string content = Docx.Content(page);
+
+            int visit = content.IndexOf("(Visit ) Tj"), link = content.IndexOf("(our site) Tj"), after = content.IndexOf("(for ) Tj");
+            Assert.True(visit >= 0 && visit < link && link < after, content);
+
+            var annotation = page.Annotations[0];
+            Assert.Equal("https://example.org/report", annotation.Elements.GetDictionary("/A").Elements.GetString("/URI"));
+            double baseline = double.Parse(Regex.Match(content, @"50 ([\d.]+) Td").Groups[1].Value, CultureInfo.InvariantCulture);
+            var rect = annotation.Rectangle;
+            Assert.True(rect.X1 > 50, "the link starts after \"Visit \"");
+            Assert.True(rect.Y1 < baseline && rect.Y2 > baseline + 9, $"{rect} misses the text on baseline {baseline}");
+        }
+    }
+}
