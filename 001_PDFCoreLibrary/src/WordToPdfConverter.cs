@@ -1160,9 +1160,9 @@ namespace PDFCoreLibrary
                     // Reset deeper levels
                     foreach (var k in currentListCounters[numId].Keys.Where(k => k > levelId).ToList())
                     {
-                        // Deeper levels reset to 0, not to their start value minus one, so after a
-                        // parent item a sublist that starts at 3 restarts at 1.
-                        currentListCounters[numId][k] = 0;
+                        // Deeper levels reset to their start value minus one, so after a parent
+                        // item a sublist that starts at 3 restarts at 3.
+                        currentListCounters[numId][k] = abstractLevels[k].StartNumber - 1;
                     }
 
                     string symbol = levelInfo.LevelTextFormat;
