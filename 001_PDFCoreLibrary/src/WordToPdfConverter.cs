@@ -29,8 +29,8 @@ namespace PDFCoreLibrary
         /// </summary>
         private readonly Dictionary<string, XFont> _fontCache = new(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// Style caches are keyed by style id alone, not by document. A converter reused for
-        /// another document with the same style ids gets the earlier document's values.
+        /// Style caches are keyed by style id alone and are emptied at the start of each
+        /// conversion, so every document reads its own styles.
         /// </summary>
         private readonly Dictionary<string, string?> _styleColorCache = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, double?> _styleFontSizeCache = new();
@@ -82,6 +82,9 @@ namespace PDFCoreLibrary
         {
             if (!File.Exists(wordFilePath))
                 throw new FileNotFoundException($"Word file not found: {wordFilePath}");
+
+            _styleColorCache.Clear();
+            _styleFontSizeCache.Clear();
 
             var pdfDocument = new PdfDocument();
             pdfDocument.Info.Title = Path.GetFileNameWithoutExtension(wordFilePath);
