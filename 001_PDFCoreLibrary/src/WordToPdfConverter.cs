@@ -1417,6 +1417,7 @@ namespace PDFCoreLibrary
         {
             if (val == null) return null;
             var v = val.Value;
+            if (v == HighlightColorValues.None) return null;
             if (v == HighlightColorValues.Yellow) return BrushFromWordHex("#fff59d");
             if (v == HighlightColorValues.Green) return BrushFromWordHex("#c8e6c9");
             if (v == HighlightColorValues.Cyan) return BrushFromWordHex("#b2ebf2");
@@ -1431,8 +1432,8 @@ namespace PDFCoreLibrary
             if (v == HighlightColorValues.DarkMagenta) return BrushFromWordHex("#f48fb1");
             if (v == HighlightColorValues.DarkGray) return BrushFromWordHex("#e0e0e0");
             if (v == HighlightColorValues.LightGray) return BrushFromWordHex("#eeeeee");
-            // A highlight colour that is not in this list falls back to yellow. The "none" value
-            // gets a yellow background too.
+            // A highlight colour that is not in this list falls back to yellow; "none" means no
+            // highlight.
             return BrushFromWordHex("#fff59d");
         }
 

@@ -31,6 +31,14 @@ namespace PDFCoreLibrary.Tests
         }
 
         [Fact]
+        public void HighlightNoneDrawsNoBackground()
+        {
+            string content = Docx.Content(Docx.Paragraph("No colour", rPr: "<w:highlight w:val=\"none\"/>"));
+
+            Assert.DoesNotContain(" re\nf", content);
+        }
+
+        [Fact]
         public void HyperlinkIsDrawnInPlaceWithItsLinkOverTheText()
         {
             string docx = Docx.Create(
