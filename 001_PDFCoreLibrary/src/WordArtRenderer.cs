@@ -388,14 +388,12 @@ namespace PDFCoreLibrary
 
                 gfx.Restore(state);
 
-                // anchored drawings that are not behind text move currentY below drawn content
+                // inline drawings and anchored drawings that are not behind text move currentY below drawn content
                 var anchorEnc = anchor;
                 bool anchorBehind = anchorEnc != null && anchorEnc.BehindDoc != null && anchorEnc.BehindDoc.HasValue && anchorEnc.BehindDoc.Value;
-                bool anchorWrapTopAndBottomFlag = anchorEnc != null && anchorEnc.Elements().Any(e => e.LocalName.Equals("wrapTopAndBottom", StringComparison.OrdinalIgnoreCase));
-                // Any anchored drawing not drawn behind text pushes currentY below the shape,
-                // whatever its wrap mode. Inline drawings leave currentY unchanged here, so the
-                // caller is expected to advance past them itself.
-                if (!anchorBehind && (anchorWrapTopAndBottomFlag || (anchorEnc != null)))
+                // Any drawing not drawn behind text pushes currentY below the shape, whatever its
+                // wrap mode, so the next text starts under it.
+                if (!anchorBehind)
                 {
                     // The 6 pt gap matches the spacing the VML path adds after its text. Math.Max
                     // keeps currentY from moving upward when the shape sits above the current
