@@ -20,8 +20,8 @@ namespace PDFCoreLibrary
         /// </summary>
         public static bool TryRenderShape(DocumentFormat.OpenXml.Wordprocessing.Run run, WordprocessingDocument wordDoc, ref PdfPage page, ref XGraphics gfx, ref double currentY, double textLeft)
         {
-            // 1) Check VML: <v:shape>
-            var vShape = run.Descendants<DocumentFormat.OpenXml.Vml.Shape>().FirstOrDefault(); // VML Shape
+            // 1) Check VML: <v:shape>; one that holds <v:imagedata> is a picture, which the converter draws
+            var vShape = run.Descendants<DocumentFormat.OpenXml.Vml.Shape>().FirstOrDefault(s => !s.Elements<ImageData>().Any()); // VML Shape
             if (vShape != null)
             {
                 RenderVmlShape(vShape, wordDoc, ref gfx, ref currentY, textLeft);
@@ -29,7 +29,7 @@ namespace PDFCoreLibrary
             }
 
             // 2) Check DrawingML: <a:prstGeom> (inside <wps:wsp>)
-            var dmlShape = run.Descendants<DocumentFormat.OpenXml.Drawing.Shape>().FirstOrDefault();
+            var dmlShape = run.Descendants<DocumentFormat.OpenXml.Office2010.Word.DrawingShape.WordprocessingShape>().FirstOrDefault();
             if (dmlShape != null)
             {
                 RenderDrawingMlShape(dmlShape, ref gfx, ref currentY, textLeft);
@@ -89,9 +89,8 @@ namespace PDFCoreLibrary
                 if (partFill != null)
                     fillVal = partFill.Split(':')[1].Trim();
             }
-            // Values that are neither hex nor rgb() are treated as theme names, so a plain colour
-            // name such as "red" also goes through MapThemeColor and becomes the default light
-            // blue.
+            // Values that are neither hex nor rgb() are tried as theme names; a plain colour name
+            // such as "red" passes through MapThemeColor unchanged, for ColorFromHex to resolve.
             if (!string.IsNullOrEmpty(fillVal) && !fillVal.StartsWith("#") && !fillVal.StartsWith("rgb"))
             {
                 // If it's a theme name like "accent1", map it.
@@ -163,9 +162,9 @@ namespace PDFCoreLibrary
         }
 
         // DrawingML-based shape rendering (<wps:wsp>, <a:prstGeom>)
-        private static void RenderDrawingMlShape(DocumentFormat.OpenXml.Drawing.Shape dmlShape, ref XGraphics gfx, ref double currentY, double textLeft)
+        private static void RenderDrawingMlShape(DocumentFormat.OpenXml.Office2010.Word.DrawingShape.WordprocessingShape dmlShape, ref XGraphics gfx, ref double currentY, double textLeft)
         {
-            var shapeProps = dmlShape.ShapeProperties;
+            var shapeProps = dmlShape.GetFirstChild<DocumentFormat.OpenXml.Office2010.Word.DrawingShape.ShapeProperties>();
             if (shapeProps == null) return;
 
             var prstGeom = shapeProps.GetFirstChild<PresetGeometry>();
@@ -217,7 +216,7 @@ namespace PDFCoreLibrary
                 case "1":  // Rectangle
                     gfx.DrawRectangle(pen, brush, left, top, wPt, hPt);
                     break;
-                case "4":  // Ellipse
+                case "3":  // Ellipse
                     gfx.DrawEllipse(pen, brush, left, top, wPt, hPt);
                     break;
                 case "56": // Pentagon
@@ -361,8 +360,8 @@ namespace PDFCoreLibrary
         // Theme color map (theme name -> hex)
         private static string MapThemeColor(string themeName)
         {
-            // Expects a lower-cased name. Anything not in the list, including a theme name with a
-            // tint suffix, maps to the same light blue used as the fill default.
+            // Expects a lower-cased name. Anything not in the list, including a colour name or a
+            // theme name with a tint suffix, is returned unchanged for ColorFromHex to resolve.
             switch (themeName)
             {
                 case "accent1": return "#FFFF00";
@@ -371,7 +370,7 @@ namespace PDFCoreLibrary
                 case "accent4": return "#FFC000";
                 case "accent5": return "#FF0000";
                 case "accent6": return "#7030A0";
-                default: return "#ADD8E6";
+                default: return themeName;
             }
         }
 
@@ -399,10 +398,11 @@ namespace PDFCoreLibrary
                 }
                 else
                 {
-                    // FromName never throws; an unknown name gives a colour that is neither known
-                    // nor named, so bare hex such as "FF0000" is then retried with a leading '#'.
+                    // FromName never throws; an unknown name gives a colour that is not known
+                    // (though still marked as named), so bare hex such as "FF0000" is then retried
+                    // with a leading '#'.
                     var systemColor = System.Drawing.Color.FromName(cleaned);
-                    if (systemColor.IsKnownColor || systemColor.IsNamedColor)
+                    if (systemColor.IsKnownColor)
                     {
                         return XColor.FromArgb(systemColor.A, systemColor.R, systemColor.G, systemColor.B);
                     }

@@ -44,6 +44,15 @@ namespace PDFCoreLibrary.Tests
             return path;
         }
 
+        /// <summary>For Create's extra: adds a 4×2 red PNG image part and returns its id.</summary>
+        public static string AddPng(MainDocumentPart main)
+        {
+            var part = main.AddImagePart(ImagePartType.Png);
+            part.FeedData(new MemoryStream(System.Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEElEQVR4nGP4z8AARwzIHABvqgf5gNwAKAAAAABJRU5ErkJggg==")));
+            return main.GetIdOfPart(part);
+        }
+
         public static string Paragraph(string text, string pPr = "", string rPr = "") =>
             $"<w:p><w:pPr>{pPr}</w:pPr><w:r><w:rPr>{rPr}</w:rPr><w:t xml:space=\"preserve\">{text}</w:t></w:r></w:p>";
 

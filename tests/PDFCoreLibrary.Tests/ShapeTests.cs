@@ -1,0 +1,72 @@
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace PDFCoreLibrary.Tests
+{
+    public class ShapeTests
+    {
+        private static string Inline(string shapeXml) =>
+            "<w:p><w:r><w:drawing><wp:inline><wp:extent cx=\"2540000\" cy=\"635000\"/><wp:docPr id=\"1\" name=\"Shape\"/><a:graphic>" +
+            "<a:graphicData uri=\"http://schemas.microsoft.com/office/word/2010/wordprocessingShape\"><wps:wsp><wps:cNvSpPr/>" +
+            shapeXml + "<wps:bodyPr/></wps:wsp></a:graphicData></a:graphic></wp:inline></w:drawing></w:r></w:p>";
+
+        private static string Pict(string shapeXml) => $"<w:p><w:r><w:pict>{shapeXml}</w:pict></w:r></w:p>";
+
+        [Fact]
+        public void WordprocessingShapeIsDrawnWithItsHexFill()
+        {
+            string content = Docx.Content(Inline(
+                "<wps:spPr><a:prstGeom prst=\"ellipse\"/><a:solidFill><a:srgbClr val=\"FF8800\"/></a:solidFill>" +
+                "<a:ln><a:solidFill><a:srgbClr val=\"000000\"/></a:solidFill></a:ln></wps:spPr>"));
+
+            Assert.Contains("1 0.533 0 rg", content);
+            Assert.Contains(" c\nh B", content);
+        }
+
+        [Fact]
+        public void VmlShapeKeepsNamedColours()
+        {
+            string content = Docx.Content(Pict("<v:shape style=\"width:60pt;height:30pt\" fillcolor=\"red\" strokecolor=\"black\"/>"));
+
+            Assert.Contains("1 0 0 rg", content);
+            Assert.Contains(" 60 30 re\nB", content);
+            Assert.DoesNotContain("0.678 0.847 0.902 RG", content);
+        }
+
+        [Fact]
+        public void VmlShapeTypeThreeIsAnEllipse()
+        {
+            string content = Docx.Content(Pict(
+                "<v:shapetype id=\"_x0000_t3\" o:spt=\"3\"/><v:shape type=\"#_x0000_t3\" style=\"width:60pt;height:30pt\"/>"));
+
+            Assert.Contains(" c\nh B", content);
+            Assert.DoesNotContain(" re\n", content);
+        }
+
+        [Fact]
+        public void VmlPictureIsDrawnWithoutAShapeBox()
+        {
+            string docx = Docx.Create(Pict("<v:shape style=\"width:60pt;height:30pt\"><v:imagedata r:id=\"{id}\"/></v:shape>"), extra: Docx.AddPng);
+            string content = Docx.Content(Docx.Convert(docx).Pages[0]);
+
+            Assert.Contains("/I0 Do", content);
+            Assert.DoesNotContain(" re\n", content);
+        }
+
+        [Fact]
+        public void TextAfterInlineWordArtStartsBelowIt()
+        {
+            string content = Docx.Content(Inline(
+                "<wps:spPr><a:prstGeom prst=\"rect\"/></wps:spPr><wps:txbx><w:txbxContent><w:p><w:r><w:rPr><w:sz w:val=\"48\"/></w:rPr>" +
+                "<w:t>Big Sale</w:t></w:r></w:p></w:txbxContent></wps:txbx>") + Docx.Paragraph("Text after"));
+
+            double wordArt = Baseline(content, "Big Sale"), after = Baseline(content, "Text ");
+            Assert.True(after < wordArt - 24, $"text at {after} overlaps the 24 pt WordArt at {wordArt}");
+        }
+
+        private static double Baseline(string content, string text) => double.Parse(
+            Regex.Match(content, $@"[\d.]+ ([\d.]+) Td\n\({text}\) Tj").Groups[1].Value, CultureInfo.InvariantCulture);
+    }
+}
