@@ -30,6 +30,25 @@ namespace PDFCoreLibrary.Tests
             Assert.DoesNotContain(" l\n", content);
         }
 
+        [Theory]
+        [InlineData("<w:ind w:left=\"720\" w:firstLine=\"360\"/>", 104)] // 50 pt margin + 36 pt left + 18 pt first line
+        [InlineData("<w:ind w:left=\"720\" w:hanging=\"1440\"/>", 50)] // a hanging indent stops at the margin
+        public void IndentsMoveTheFirstLine(string indent, double x)
+        {
+            string content = Docx.Content(Docx.Paragraph("Indented", indent));
+
+            Assert.Contains($"{x} 788 Td\n(Indented) Tj", content);
+        }
+
+        [Fact]
+        public void RightAlignedTextEndsAtTheRightMargin()
+        {
+            var page = Docx.Convert(Docx.Create(Docx.Paragraph("Right", "<w:jc w:val=\"right\"/>"))).Pages[0];
+            double x = double.Parse(Regex.Match(Docx.Content(page), @"([\d.]+) 788 Td").Groups[1].Value, CultureInfo.InvariantCulture);
+
+            Assert.InRange(545 - x, 25, 35); // "Right" in 12 pt Arial is about 29 pt wide
+        }
+
         [Fact]
         public void HighlightNoneDrawsNoBackground()
         {
