@@ -415,6 +415,19 @@ namespace PDFCoreLibrary
                 ? paragraph.Descendants<Run>().Cast<OpenXmlElement>()
                 : paragraph.Elements().Where(e => e is Run || e is Hyperlink);
 
+            // Centred and right-aligned segments wait until their line is complete, and the whole
+            // line is then moved right by the space left before the right edge (half of it when
+            // centred). On a 595 pt page a line ending at x = 355 moves (545 - 355) / 2 = 95 pt.
+            var pendingLine = new List<Action<double>>();
+            double pendingY = 0, pendingEndX = 0;
+            void FlushLine()
+            {
+                double shift = Math.Max(0, availableWidth - pendingEndX);
+                if (justification == JustificationValues.Center) shift /= 2;
+                pendingLine.ForEach(draw => draw(shift));
+                pendingLine.Clear();
+            }
+
             foreach (var child in runsToProcess)
             {
                 if (child is Hyperlink hyperlink)
@@ -635,40 +648,50 @@ namespace PDFCoreLibrary
                             segIndex++;
                         }
 
-                        // Starting X based on alignment and left text margin/available width
+                        // The line starts at updatedX; centred and right-aligned lines are moved
+                        // by FlushLine once complete
                         double drawX = updatedX;
-                        // Centre and right alignment use the space from textLeft to the right
-                        // edge. On a 595 pt page with textLeft = 50 this is 495 pt, so a 95 pt
-                        // line centred starts at 50 + 200 = 250.
-                        double lineAvailableWidth = Math.Max(0, availableWidth - textLeft);
-                        if (justification == JustificationValues.Center)
-                            drawX = textLeft + Math.Max(0, (lineAvailableWidth - lineWidth) / 2);
-                        else if (justification == JustificationValues.Right)
-                            drawX = textLeft + Math.Max(0, lineAvailableWidth - lineWidth);
 
                         // Draw segments on this line
                         for (int si = lineStart; si < segIndex; si++)
                         {
                             var (segText, segSize, segBrush, segHighlight) = segments[si];
+                            var segGfx = gfx;
+                            double segX = drawX, segY = updatedY;
+                            Action<double> drawSegment = shift =>
+                            {
+                                double x = segX + shift;
+                                // Highlight background if present
+                                if (segHighlight != null)
+                                {
+                                    // The highlight box is offset from the baseline by 0.8 of the
+                                    // font height, so it sits behind the glyphs rather than below
+                                    // them.
+                                    segGfx.DrawRectangle(segHighlight, new XRect(x, segY - font.Height * 0.8, segSize.Width, segSize.Height));
+                                }
 
-                            // Highlight background if present
-                            if (segHighlight != null)
-                            {
-                                // The highlight box is offset from the baseline by 0.8 of the font
-                                // height, so it sits behind the glyphs rather than below them.
-                                gfx.DrawRectangle(segHighlight, new XRect(drawX, updatedY - font.Height * 0.8, segSize.Width, segSize.Height));
-                            }
+                                segGfx.DrawString(segText, font, segBrush, new XPoint(x, segY + baselineShift));
+                                if (underline)
+                                {
+                                    var underlineY = segY + 1;
+                                    segGfx.DrawLine(XPens.Black, x, underlineY, x + segSize.Width, underlineY);
+                                }
+                                if (strike)
+                                {
+                                    var strikeY = segY - font.Height * 0.25;
+                                    segGfx.DrawLine(XPens.Black, x, strikeY, x + segSize.Width, strikeY);
+                                }
+                            };
 
-                            gfx.DrawString(segText, font, segBrush, new XPoint(drawX, updatedY + baselineShift));
-                            if (underline)
+                            if (!useSegmentAlignment) drawSegment(0);
+                            else
                             {
-                                var underlineY = updatedY + 1;
-                                gfx.DrawLine(XPens.Black, drawX, underlineY, drawX + segSize.Width, underlineY);
-                            }
-                            if (strike)
-                            {
-                                var strikeY = updatedY - font.Height * 0.25;
-                                gfx.DrawLine(XPens.Black, drawX, strikeY, drawX + segSize.Width, strikeY);
+                                // A segment on a new baseline (wrap, break, image or page) ends the
+                                // pending line.
+                                if (pendingLine.Count > 0 && segY != pendingY) FlushLine();
+                                pendingLine.Add(drawSegment);
+                                pendingY = segY;
+                                pendingEndX = segX + segSize.Width;
                             }
 
                             drawX += segSize.Width;
@@ -748,6 +771,9 @@ namespace PDFCoreLibrary
                             textAnnotation.Elements["/C"] = colorArray;
 
                             page.Annotations.Add(textAnnotation);
+                            // In a centred or right-aligned line the note moves with the text.
+                            if (pendingLine.Count > 0)
+                                pendingLine.Add(shift => textAnnotation.Rectangle = new PdfRectangle(new XRect(noteRect.X + shift, noteRect.Y, size, size)));
 
                             updatedX += size;
                         }
@@ -814,6 +840,7 @@ namespace PDFCoreLibrary
                     }
                 }
             }
+            FlushLine();
 
             // After the current paragraph is done, move the updatedY for the next paragraph
             if (IsListItem(paragraph, numberingDefinitions, wordDoc))

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using Xunit;
 
@@ -47,6 +48,23 @@ namespace PDFCoreLibrary.Tests
             double x = double.Parse(Regex.Match(Docx.Content(page), @"([\d.]+) 788 Td").Groups[1].Value, CultureInfo.InvariantCulture);
 
             Assert.InRange(545 - x, 25, 35); // "Right" in 12 pt Arial is about 29 pt wide
+        }
+
+        [Fact]
+        public void CentredRunsFollowEachOtherAndAreCentredAsOneLine()
+        {
+            string content = Docx.Content("<w:p><w:pPr><w:jc w:val=\"center\"/></w:pPr><w:r><w:t xml:space=\"preserve\">Total due: </w:t></w:r>" +
+                "<w:r><w:rPr><w:b/></w:rPr><w:t>42 EUR</w:t></w:r></w:p>");
+            // Text drawn together moves by relative Td steps from the first start.
+            double x = 0;
+            var starts = Regex.Matches(content, @"([\d.]+) [\d.]+ Td\n\((.*?)\) Tj").Cast<Match>()
+                .ToDictionary(m => m.Groups[2].Value, m => x += double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
+            var gfx = XGraphics.CreateMeasureContext(new XSize(595, 842), XGraphicsUnit.Point, XPageDirection.Downwards);
+            double first = gfx.MeasureString("Total due: ", new XFont("Arial", 12)).Width;
+            double second = gfx.MeasureString("42 EUR", new XFont("Arial", 12, XFontStyleEx.Bold)).Width;
+
+            Assert.Equal(starts["Total "] + first, starts["42 "], 1);
+            Assert.Equal(297.5, starts["Total "] + (first + second) / 2, 1); // the middle of the 50 to 545 pt text area
         }
 
         [Fact]
