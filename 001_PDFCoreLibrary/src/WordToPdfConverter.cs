@@ -699,6 +699,15 @@ namespace PDFCoreLibrary
 
                         if (segIndex < segments.Count)
                         {
+                            // Continuation lines of a plain paragraph start at its left indent
+                            if (string.IsNullOrEmpty(listSymbol))
+                            {
+                                // After the first line, text returns to the paragraph's left
+                                // indent, which drops any first-line or hanging adjustment. List
+                                // items keep the position after the symbol.
+                                textLeft = leftMarginForParagraph;
+                            }
+
                             // move to next line for rendering
                             updatedX = textLeft;
                             updatedY += baseLineHeight;
@@ -710,15 +719,6 @@ namespace PDFCoreLibrary
                                 gfx = XGraphics.FromPdfPage(page);
                                 textFormatter = new XTextFormatter(gfx);
                                 updatedY = DefaultMargin;
-                            }
-
-                            // Continuation lines of a plain paragraph start at its left indent
-                            if (string.IsNullOrEmpty(listSymbol))
-                            {
-                                // After the first line, text returns to the paragraph's left
-                                // indent, which drops any first-line or hanging adjustment. List
-                                // items keep the position after the symbol.
-                                textLeft = leftMarginForParagraph;
                             }
                         }
                         else

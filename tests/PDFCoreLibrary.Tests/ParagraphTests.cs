@@ -36,9 +36,14 @@ namespace PDFCoreLibrary.Tests
         [InlineData("<w:ind w:left=\"720\" w:hanging=\"1440\"/>", 50)] // a hanging indent stops at the margin
         public void IndentsMoveTheFirstLine(string indent, double x)
         {
-            string content = Docx.Content(Docx.Paragraph("Indented", indent));
+            string content = Docx.Content(Docx.Paragraph(string.Join(" ", Enumerable.Range(1, 30).Select(i => "word" + i)), indent));
+            // Text drawn together moves by relative Td steps from the first start.
+            double lineX = 0, lineY = 0;
+            var starts = Regex.Matches(content, @"(-?[\d.]+) (-?[\d.]+) Td").Cast<Match>().Select(m =>
+                (X: lineX += double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), Y: lineY += double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture))).ToList();
 
-            Assert.Contains($"{x} 788 Td\n(Indented) Tj", content);
+            Assert.Equal((x, 788), starts[0]);
+            Assert.Equal(86, starts.First(s => s.Y != 788).X, 1); // the wrapped line starts at the left indent
         }
 
         [Fact]
