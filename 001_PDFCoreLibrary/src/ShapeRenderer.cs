@@ -219,6 +219,9 @@ namespace PDFCoreLibrary
                 case "3":  // Ellipse
                     gfx.DrawEllipse(pen, brush, left, top, wPt, hPt);
                     break;
+                case "4":  // Diamond
+                    DrawPolygon(4, left, top, wPt, hPt, gfx, pen, brush);
+                    break;
                 case "56": // Pentagon
                     DrawPolygon(5, left, top, wPt, hPt, gfx, pen, brush);
                     break;

@@ -35,13 +35,15 @@ namespace PDFCoreLibrary.Tests
             Assert.DoesNotContain("0.678 0.847 0.902 RG", content);
         }
 
-        [Fact]
-        public void VmlShapeTypeThreeIsAnEllipse()
+        [Theory]
+        [InlineData("3", " c\nh B")] // an ellipse is drawn with curves
+        [InlineData("4", "80 788 m\n110 773 l\n80 758 l\n50 773 l\nh B")] // a diamond joins the middles of the box's sides
+        public void VmlShapeTypesDrawTheirShapes(string spt, string path)
         {
             string content = Docx.Content(Pict(
-                "<v:shapetype id=\"_x0000_t3\" o:spt=\"3\"/><v:shape type=\"#_x0000_t3\" style=\"width:60pt;height:30pt\"/>"));
+                $"<v:shapetype id=\"_x0000_t{spt}\" o:spt=\"{spt}\"/><v:shape type=\"#_x0000_t{spt}\" style=\"width:60pt;height:30pt\"/>"));
 
-            Assert.Contains(" c\nh B", content);
+            Assert.Contains(path, content);
             Assert.DoesNotContain(" re\n", content);
         }
 
