@@ -273,6 +273,7 @@ namespace PDFCoreLibrary
                     page = page.Owner.AddPage();
                     gfx = XGraphics.FromPdfPage(page);
                     y = DefaultMargin;
+                    currentY = DefaultMargin;
                 }
 
                 var rect = new XRect(x, y, cx, cy);

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -57,12 +58,15 @@ namespace PDFCoreLibrary.Tests
             Assert.DoesNotContain(" re\n", content);
         }
 
-        [Fact]
-        public void TextAfterInlineWordArtStartsBelowIt()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(21)] // the WordArt no longer fits on the first page and starts the second
+        public void TextAfterInlineWordArtStartsBelowIt(int linesBefore)
         {
-            string content = Docx.Content(Inline(
+            var pdf = Docx.Convert(Docx.Create(string.Concat(Enumerable.Range(1, linesBefore).Select(i => Docx.Paragraph("Line" + i))) + Inline(
                 "<wps:spPr><a:prstGeom prst=\"rect\"/></wps:spPr><wps:txbx><w:txbxContent><w:p><w:r><w:rPr><w:sz w:val=\"48\"/></w:rPr>" +
-                "<w:t>Big Sale</w:t></w:r></w:p></w:txbxContent></wps:txbx>") + Docx.Paragraph("Text after"));
+                "<w:t>Big Sale</w:t></w:r></w:p></w:txbxContent></wps:txbx>") + Docx.Paragraph("Text after")));
+            string content = Docx.Content(pdf.Pages[pdf.PageCount - 1]);
 
             double wordArt = Baseline(content, "Big Sale"), after = Baseline(content, "Text ");
             Assert.True(after < wordArt - 24, $"text at {after} overlaps the 24 pt WordArt at {wordArt}");
