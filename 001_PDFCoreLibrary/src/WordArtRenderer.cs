@@ -677,8 +677,10 @@ namespace PDFCoreLibrary
                 if (strokeBrush != null) vmlStroke = new XPen(strokeBrush.Color, 1.0);
             }
 
-            // Font from style attribute CSS-like (font-family, font-size, font-weight, font-style)
-            ParseVmlFont(styleAttr, out string fontFamily, out double fontSizePt, out bool bold, out bool italic);
+            // Font from the textpath's style attribute, else the shape's, CSS-like (font-family,
+            // font-size, font-weight, font-style)
+            string textpathStyle = tp.GetAttributes().FirstOrDefault(a => a.LocalName.Equals("style", StringComparison.OrdinalIgnoreCase)).Value;
+            ParseVmlFont(textpathStyle ?? styleAttr, out string fontFamily, out double fontSizePt, out bool bold, out bool italic);
             var vmlFont = new XFont(fontFamily ?? "Arial", fontSizePt > 0 ? fontSizePt : 24, bold && italic ? XFontStyle.BoldItalic : (bold ? XFontStyle.Bold : (italic ? XFontStyle.Italic : XFontStyle.Regular)));
 
             // The VML box always spans the content width and is two lines of the chosen font high,

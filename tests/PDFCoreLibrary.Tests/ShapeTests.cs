@@ -58,6 +58,16 @@ namespace PDFCoreLibrary.Tests
             Assert.DoesNotContain(" re\n", content);
         }
 
+        [Fact]
+        public void VmlWordArtTakesItsFontFromTheTextpath()
+        {
+            var page = Docx.Convert(Docx.Create(Pict("<v:shape style=\"width:200pt;height:50pt\">" +
+                "<v:textpath style=\"font-family:&quot;Arial&quot;;font-size:36pt;font-weight:bold\" string=\"Sale\"/></v:shape>"))).Pages[0];
+
+            Assert.Contains("/F0 36 Tf\n", Docx.Content(page));
+            Assert.EndsWith(",Bold", page.Resources.Elements.GetDictionary("/Font").Elements.GetDictionary("/F0").Elements.GetName("/BaseFont"));
+        }
+
         [Theory]
         [InlineData(0)]
         [InlineData(21)] // the WordArt no longer fits on the first page and starts the second
