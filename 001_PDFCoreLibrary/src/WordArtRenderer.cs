@@ -280,11 +280,11 @@ namespace PDFCoreLibrary
 
                 // Extract shape properties: fill, outline, glow, shadow
                 var spPr = graphic.Descendants<Drawing.ShapeProperties>().FirstOrDefault();
-                // Text fill (prefer run color, then txBody color, then sp fill, then default)
+                // Text fill (prefer run color, then txBody color, then Word run color, then default);
+                // the sp fill is the box behind the text, so it is not a text colour
                 XBrush runBrush = BrushFromRunProps(rpr);
                 if (runBrush == null) runBrush = BrushFromTextBody(textBodies.FirstOrDefault());
                 if (runBrush == null) runBrush = BrushFromWordRun(containerForGraphic); // check Wordprocessing run color
-                if (runBrush == null) runBrush = BrushFromShapeProps(spPr);
                 XBrush textBrush = runBrush ?? XBrushes.Black;
 
                 // Shape fill from body fill and shape style
@@ -292,8 +292,7 @@ namespace PDFCoreLibrary
                 var shapeStyle = graphic.Descendants<Drawing.ShapeStyle>().FirstOrDefault();
                 XBrush shapeStyleFill = BrushFromShapeStyle(shapeStyle);
                 // Shape properties take priority over the body fill, which takes priority over the
-                // style fill reference. Note that BrushFromShapeProps may already have supplied
-                // the text colour, in which case the box and the text share one colour.
+                // style fill reference.
                 XBrush shapeFillBrush = BrushFromShapeProps(spPr) ?? bodyFill ?? shapeStyleFill;
 
                 // Outline

@@ -8,10 +8,18 @@ namespace PDFCoreLibrary.Tests
 {
     public class ShapeTests
     {
-        private static string Inline(string shapeXml) =>
+        private static string Drawing(string uri, string graphicXml) =>
             "<w:p><w:r><w:drawing><wp:inline><wp:extent cx=\"2540000\" cy=\"635000\"/><wp:docPr id=\"1\" name=\"Shape\"/><a:graphic>" +
-            "<a:graphicData uri=\"http://schemas.microsoft.com/office/word/2010/wordprocessingShape\"><wps:wsp><wps:cNvSpPr/>" +
-            shapeXml + "<wps:bodyPr/></wps:wsp></a:graphicData></a:graphic></wp:inline></w:drawing></w:r></w:p>";
+            $"<a:graphicData uri=\"{uri}\">{graphicXml}</a:graphicData></a:graphic></wp:inline></w:drawing></w:r></w:p>";
+
+        private static string Inline(string shapeXml) => Drawing("http://schemas.microsoft.com/office/word/2010/wordprocessingShape",
+            "<wps:wsp><wps:cNvSpPr/>" + shapeXml + "<wps:bodyPr/></wps:wsp>");
+
+        /// <summary>WordArt "Hello" as a DrawingML shape in a locked canvas, whose a:spPr WordArtRenderer reads.</summary>
+        private static string Canvas(string spPr) => Drawing("http://schemas.openxmlformats.org/drawingml/2006/lockedCanvas",
+            "<lc:lockedCanvas xmlns:lc=\"http://schemas.openxmlformats.org/drawingml/2006/lockedCanvas\"><a:nvGrpSpPr><a:cNvPr id=\"0\" name=\"\"/><a:cNvGrpSpPr/></a:nvGrpSpPr>" +
+            "<a:grpSpPr/><a:sp><a:nvSpPr><a:cNvPr id=\"2\" name=\"WordArt\"/><a:cNvSpPr/></a:nvSpPr>" + spPr +
+            "<a:txSp><a:txBody><a:bodyPr/><a:p><a:r><a:rPr lang=\"en-US\"/><a:t>Hello</a:t></a:r></a:p></a:txBody></a:txSp></a:sp></lc:lockedCanvas>");
 
         private static string Pict(string shapeXml) => $"<w:p><w:r><w:pict>{shapeXml}</w:pict></w:r></w:p>";
 
@@ -56,6 +64,15 @@ namespace PDFCoreLibrary.Tests
 
             Assert.Contains("/I0 Do", content);
             Assert.DoesNotContain(" re\n", content);
+        }
+
+        [Fact]
+        public void WordArtTextWithoutAColourIsNotDrawnInItsBoxFill()
+        {
+            string content = Docx.Content(Canvas("<a:spPr><a:prstGeom prst=\"rect\"/><a:solidFill><a:srgbClr val=\"FF0000\"/></a:solidFill></a:spPr>"));
+
+            Assert.Contains("1 0 0 rg\n/GS0 gs\n50 738 200 50 re\nf", content);
+            Assert.Matches(@"\n0 0 0 rg\n[^(]*\(Hello\) Tj", content);
         }
 
         [Fact]
