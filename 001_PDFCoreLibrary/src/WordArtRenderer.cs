@@ -325,7 +325,7 @@ namespace PDFCoreLibrary
                     double dirRad = dirDeg * Math.PI / 180.0;
                     shadowOffX = distPt * Math.Cos(dirRad);
                     shadowOffY = distPt * Math.Sin(dirRad);
-                    shadowBrush = BrushFromFill(shadow.Elements().FirstOrDefault()) ?? XBrushes.Gray;
+                    shadowBrush = BrushFromColor(shadow.Elements().FirstOrDefault()) ?? XBrushes.Gray;
                 }
 
                 // Glow
@@ -333,7 +333,7 @@ namespace PDFCoreLibrary
                 XPen glowPen = null;
                 if (glow != null)
                 {
-                    XBrush glowFillBrush = BrushFromFill(glow.Elements().FirstOrDefault());
+                    XBrush glowFillBrush = BrushFromColor(glow.Elements().FirstOrDefault());
                     double glowRadius = (glow.Radius != null && glow.Radius.HasValue) ? EmuToPt(glow.Radius.Value) : 1;
                     if (glowFillBrush is XSolidBrush g)
                     {
@@ -503,6 +503,14 @@ namespace PDFCoreLibrary
             return null;
         }
 
+        // A shadow or glow holds a colour element, such as a:srgbClr, rather than a fill; it is
+        // read as the colour of a solid fill
+        private static XBrush BrushFromColor(OpenXmlElement color)
+        {
+            if (color == null) return null;
+            return BrushFromSolidFill(new Drawing.SolidFill(color.CloneNode(true)));
+        }
+
         private static XBrush BrushFromSolidFill(Drawing.SolidFill solid)
         {
             if (solid == null) return null;
@@ -620,12 +628,13 @@ namespace PDFCoreLibrary
             return new XSolidBrush(color);
         }
 
-        // tint: roughly lighter: result = color + (255 - color) * (tintVal/100000)
+        // tint: roughly lighter: result = color + (255 - color) * (1 - tintVal/100000)
         private static XColor ApplyTint(XColor color, int tintValue)
         {
-            // A tint of 0..100000 moves each channel toward 255. For example, R=100 with tint
-            // 50000 gives 100 + 155*0.5 = 177.5, which is truncated to 177.
-            double t = tintValue / 100000.0;
+            // A tint of 0..100000 is the share of the colour that is kept; the rest moves each
+            // channel toward 255, so a low tint is near white. For example, R=100 with tint 40000
+            // gives 100 + 155*0.6 = 193.
+            double t = 1 - tintValue / 100000.0;
             byte r = (byte)(color.R + (255 - color.R) * t);
             byte g = (byte)(color.G + (255 - color.G) * t);
             byte b = (byte)(color.B + (255 - color.B) * t);
@@ -634,10 +643,11 @@ namespace PDFCoreLibrary
 
         private static XColor ApplyShade(XColor color, int shadeValue)
         {
-            // A shade of 0..100000 scales each channel toward 0. For example, R=200 with shade
-            // 25000 gives 200*0.75 = 150. When both a tint and a shade are present, the tint is
+            // A shade of 0..100000 is the share of the colour that is kept; the rest moves each
+            // channel toward 0, so a high shade is near the colour. For example, R=200 with shade
+            // 75000 gives 200*0.75 = 150. When both a tint and a shade are present, the tint is
             // applied first.
-            double s = shadeValue / 100000.0;
+            double s = 1 - shadeValue / 100000.0;
             byte r = (byte)(color.R * (1 - s));
             byte g = (byte)(color.G * (1 - s));
             byte b = (byte)(color.B * (1 - s));
