@@ -32,8 +32,7 @@ namespace PDFCoreLibrary
             var dmlShape = run.Descendants<DocumentFormat.OpenXml.Office2010.Word.DrawingShape.WordprocessingShape>().FirstOrDefault();
             if (dmlShape != null)
             {
-                RenderDrawingMlShape(dmlShape, ref gfx, ref currentY, textLeft);
-                return true;
+                return RenderDrawingMlShape(dmlShape, ref gfx, ref currentY, textLeft);
             }
 
             // Not recognized as a shape
@@ -161,11 +160,12 @@ namespace PDFCoreLibrary
             return "";
         }
 
-        // DrawingML-based shape rendering (<wps:wsp>, <a:prstGeom>)
-        private static void RenderDrawingMlShape(DocumentFormat.OpenXml.Office2010.Word.DrawingShape.WordprocessingShape dmlShape, ref XGraphics gfx, ref double currentY, double textLeft)
+        // DrawingML-based shape rendering (<wps:wsp>, <a:prstGeom>); false when it has no preset
+        // geometry to draw
+        private static bool RenderDrawingMlShape(DocumentFormat.OpenXml.Office2010.Word.DrawingShape.WordprocessingShape dmlShape, ref XGraphics gfx, ref double currentY, double textLeft)
         {
             var shapeProps = dmlShape.GetFirstChild<DocumentFormat.OpenXml.Office2010.Word.DrawingShape.ShapeProperties>();
-            if (shapeProps == null) return;
+            if (shapeProps == null) return false;
 
             var prstGeom = shapeProps.GetFirstChild<PresetGeometry>();
             // Preset is an enum, so ToString gives the enum member name and not necessarily the
@@ -173,7 +173,7 @@ namespace PDFCoreLibrary
             var shapePresetType = prstGeom?.Preset?.Value.ToString().ToLowerInvariant();
             // e.g. "ellipse", "hexagon", "rect", ...
 
-            if (string.IsNullOrEmpty(shapePresetType)) return;
+            if (string.IsNullOrEmpty(shapePresetType)) return false;
 
             // The DrawingML extents are not read, so every DrawingML shape is drawn at 80x80 pt.
             double width = 80, height = 80;
@@ -194,6 +194,7 @@ namespace PDFCoreLibrary
 
             DrawBasicShape(shapePresetType, textLeft, currentY, width, height, gfx, fillColor, strokeColor);
             currentY += height + 6;
+            return true;
         }
 
         // Draw by spt (VML)

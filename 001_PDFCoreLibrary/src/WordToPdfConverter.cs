@@ -1913,8 +1913,8 @@ namespace PDFCoreLibrary
             public string? SymbolFontFamily { get; set; }
             public double? SymbolFontSizePt { get; set; }
             public string? SymbolColorHex { get; set; }
-            public bool SymbolBold { get; set; }
-            public bool SymbolItalic { get; set; }
+            public bool? SymbolBold { get; set; }
+            public bool? SymbolItalic { get; set; }
             public ThemeColorValues? SymbolThemeColor { get; set; }
             public int StartNumber { get; set; } = 1;
         }
