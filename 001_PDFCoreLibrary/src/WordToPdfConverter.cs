@@ -121,6 +121,7 @@ namespace PDFCoreLibrary
                     // 842 - 50 - 20 = 772.
                     if (yPosition > page.Height.Point - DefaultMargin - LevelExtraIndent) // buffer for indent
                     {
+                        gfx.Dispose();
                         page = pdfDocument.AddPage();
                         gfx = XGraphics.FromPdfPage(page);
                         textFormatter = new XTextFormatter(gfx);
@@ -146,6 +147,7 @@ namespace PDFCoreLibrary
 
             // Saving happens after the Word package is closed, so the input file is only held open
             // while it is being read.
+            gfx.Dispose();
             pdfDocument.Save(pdfFilePath);
         }
 
@@ -712,9 +714,12 @@ namespace PDFCoreLibrary
                             updatedX = textLeft;
                             updatedY += baseLineHeight;
 
-                            // handle page breaks as we move down
+                            // handle page breaks as we move down; the finished line is drawn
+                            // before the old page's graphics is released
                             if (updatedY + baseLineHeight > page.Height.Point - DefaultMargin)
                             {
+                                FlushLine();
+                                gfx.Dispose();
                                 page = pdfDocument.AddPage();
                                 gfx = XGraphics.FromPdfPage(page);
                                 textFormatter = new XTextFormatter(gfx);
@@ -781,6 +786,7 @@ namespace PDFCoreLibrary
                 }
 
                 // Inline/Anchor images
+                var gfxBeforeDrawing = gfx;
                 var blip = run.Descendants<A.Blip>().FirstOrDefault();
                 if (blip != null)
                 {
@@ -800,6 +806,14 @@ namespace PDFCoreLibrary
                     updatedX = textLeft;
                 }
 
+                // An image or WordArt that started a new page ends the pending line, which is drawn
+                // before the old page's graphics is released
+                if (gfx != gfxBeforeDrawing)
+                {
+                    FlushLine();
+                    gfxBeforeDrawing.Dispose();
+                }
+
                 // VML picture (old style) basic support
                 var imgDataVml = run.Descendants<DocumentFormat.OpenXml.Vml.ImageData>().FirstOrDefault();
                 if (imgDataVml != null && imgDataVml.RelationshipId != null)
@@ -814,7 +828,7 @@ namespace PDFCoreLibrary
                         image.Save(imgStream, image.RawFormat);
                         imgStream.Position = 0;
 
-                        XImage xImage = XImage.FromStream(imgStream);
+                        using XImage xImage = XImage.FromStream(imgStream);
 
                         double ratio = (double)xImage.PixelWidth / xImage.PixelHeight;
                         double width = page.Width.Point - 100;
@@ -825,6 +839,8 @@ namespace PDFCoreLibrary
                         // whole page.
                         if (updatedY + height + 10 > page.Height.Point - DefaultMargin)
                         {
+                            FlushLine();
+                            gfx.Dispose();
                             page = pdfDocument.AddPage();
                             gfx = XGraphics.FromPdfPage(page);
                             updatedY = DefaultMargin;
@@ -1307,7 +1323,7 @@ namespace PDFCoreLibrary
                     image.Save(imgStream, image.RawFormat);
                     imgStream.Position = 0;
 
-                    XImage xImage = XImage.FromStream(imgStream);
+                    using XImage xImage = XImage.FromStream(imgStream);
 
                     double ratio = (double)xImage.PixelWidth / xImage.PixelHeight;
                     double width = page.Width.Point - 100;
@@ -1713,6 +1729,7 @@ namespace PDFCoreLibrary
                 // Check if the row fits on the page; start a new page if not
                 if (yPosition + rowHeight > page.Height.Point - DefaultMargin)
                 {
+                    gfx.Dispose();
                     page = pdfDocument.AddPage();
                     gfx = XGraphics.FromPdfPage(page);
                     textFormatter = new XTextFormatter(gfx);
