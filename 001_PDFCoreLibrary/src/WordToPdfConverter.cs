@@ -1574,10 +1574,10 @@ namespace PDFCoreLibrary
 
                 foreach (var run in paragraph.Elements<Run>())
                 {
+                    // A break ends the line, and the run's text goes on on the next one
                     if (run.Elements<Break>().Any())
                     {
                         FlushLine();
-                        continue;
                     }
 
                     if (run.Elements<TabChar>().Any())

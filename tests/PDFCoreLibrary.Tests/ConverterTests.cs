@@ -79,11 +79,12 @@ namespace PDFCoreLibrary.Tests
         public void TableCellsAreDrawnWithTheirTextAndShading()
         {
             string content = Docx.Content("<w:tbl><w:tr><w:tc><w:tcPr><w:shd w:val=\"clear\" w:fill=\"FFFF00\"/></w:tcPr>" +
-                Docx.Paragraph("Left") + "</w:tc><w:tc>" + Docx.Paragraph("Right") + "</w:tc></w:tr></w:tbl>");
+                Docx.Paragraph("Left") + "</w:tc><w:tc><w:p><w:r><w:t>Right</w:t></w:r><w:r><w:br/><w:t>Below</w:t></w:r></w:p></w:tc></w:tr></w:tbl>");
 
             Assert.Contains("1 1 0 rg", content);
             Assert.Contains("(Left) Tj", content);
             Assert.Contains("(Right) Tj", content);
+            Assert.Contains("(Below) Tj", content); // the text after a break in the same run
             Assert.Contains("297.5 ", content); // the second of two equal columns starts mid-page
         }
 
