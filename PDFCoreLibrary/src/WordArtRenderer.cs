@@ -233,7 +233,7 @@ namespace PDFCoreLibrary
                     }
                 }
 
-                XFontStyle style = (bold && italic) ? XFontStyle.BoldItalic : (bold ? XFontStyle.Bold : (italic ? XFontStyle.Italic : XFontStyle.Regular));
+                XFontStyleEx style = (bold && italic) ? XFontStyleEx.BoldItalic : (bold ? XFontStyleEx.Bold : (italic ? XFontStyleEx.Italic : XFontStyleEx.Regular));
                 var font = new XFont(fontName, fontSizePt, style);
 
                 // Extract transform rotation and offsets (a:xfrm) from the graphic, preferring one with a rotation
@@ -690,7 +690,7 @@ namespace PDFCoreLibrary
             // font-size, font-weight, font-style)
             string textpathStyle = tp.GetAttributes().FirstOrDefault(a => a.LocalName.Equals("style", StringComparison.OrdinalIgnoreCase)).Value;
             ParseVmlFont(textpathStyle ?? styleAttr, out string fontFamily, out double fontSizePt, out bool bold, out bool italic);
-            var vmlFont = new XFont(fontFamily ?? "Arial", fontSizePt > 0 ? fontSizePt : 24, bold && italic ? XFontStyle.BoldItalic : (bold ? XFontStyle.Bold : (italic ? XFontStyle.Italic : XFontStyle.Regular)));
+            var vmlFont = new XFont(fontFamily ?? "Arial", fontSizePt > 0 ? fontSizePt : 24, bold && italic ? XFontStyleEx.BoldItalic : (bold ? XFontStyleEx.Bold : (italic ? XFontStyleEx.Italic : XFontStyleEx.Regular)));
 
             // The VML box always spans the content width and is two lines of the chosen font high,
             // since VML size and position are not read.

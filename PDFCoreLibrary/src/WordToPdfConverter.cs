@@ -93,11 +93,11 @@ namespace PDFCoreLibrary
             var textFormatter = new XTextFormatter(gfx);
 
             // Default fonts – variety helps show that styles work
-            var regularFont = new XFont("Arial", 12, XFontStyle.Regular);
-            var boldFont = new XFont("Arial", 12, XFontStyle.Bold);
-            var italicFont = new XFont("Arial", 12, XFontStyle.Italic);
-            var boldItalicFont = new XFont("Arial", 12, XFontStyle.BoldItalic);
-            var headingFont = new XFont("Arial", 16, XFontStyle.Bold);
+            var regularFont = new XFont("Arial", 12, XFontStyleEx.Regular);
+            var boldFont = new XFont("Arial", 12, XFontStyleEx.Bold);
+            var italicFont = new XFont("Arial", 12, XFontStyleEx.Italic);
+            var boldItalicFont = new XFont("Arial", 12, XFontStyleEx.BoldItalic);
+            var headingFont = new XFont("Arial", 16, XFontStyleEx.Bold);
 
             double yPosition = DefaultMargin;
 
@@ -374,10 +374,10 @@ namespace PDFCoreLibrary
                 bool symbolBold = levelInfo?.SymbolBold ?? (runProps?.Bold != null || runProps?.BoldComplexScript != null);
                 bool symbolItalic = levelInfo?.SymbolItalic ?? (runProps?.Italic != null || runProps?.ItalicComplexScript != null);
 
-                if (symbolBold && symbolItalic) symbolFont = GetFont(symbolFamily, symbolSize, XFontStyle.BoldItalic);
-                else if (symbolBold) symbolFont = GetFont(symbolFamily, symbolSize, XFontStyle.Bold);
-                else if (symbolItalic) symbolFont = GetFont(symbolFamily, symbolSize, XFontStyle.Italic);
-                else symbolFont = GetFont(symbolFamily, symbolSize, XFontStyle.Regular);
+                if (symbolBold && symbolItalic) symbolFont = GetFont(symbolFamily, symbolSize, XFontStyleEx.BoldItalic);
+                else if (symbolBold) symbolFont = GetFont(symbolFamily, symbolSize, XFontStyleEx.Bold);
+                else if (symbolItalic) symbolFont = GetFont(symbolFamily, symbolSize, XFontStyleEx.Italic);
+                else symbolFont = GetFont(symbolFamily, symbolSize, XFontStyleEx.Regular);
 
                 var symSize = gfx.MeasureString(listSymbol, symbolFont);
                 gfx.DrawString(listSymbol, symbolFont, symbolBrush, new XPoint(symbolLeft, updatedY));
@@ -559,10 +559,10 @@ namespace PDFCoreLibrary
                     }
 
                     // Choose font using cache
-                    var font = GetFont(fontFamily ?? "Arial", fontSize, XFontStyle.Regular);
-                    if (runBold && runItalic) font = GetFont(fontFamily ?? "Arial", fontSize, XFontStyle.BoldItalic);
-                    else if (runBold) font = GetFont(fontFamily ?? "Arial", fontSize, XFontStyle.Bold);
-                    else if (runItalic) font = GetFont(fontFamily ?? "Arial", fontSize, XFontStyle.Italic);
+                    var font = GetFont(fontFamily ?? "Arial", fontSize, XFontStyleEx.Regular);
+                    if (runBold && runItalic) font = GetFont(fontFamily ?? "Arial", fontSize, XFontStyleEx.BoldItalic);
+                    else if (runBold) font = GetFont(fontFamily ?? "Arial", fontSize, XFontStyleEx.Bold);
+                    else if (runItalic) font = GetFont(fontFamily ?? "Arial", fontSize, XFontStyleEx.Italic);
 
                     // Vertical positioning
                     double baselineShift = 0.0;
@@ -973,7 +973,7 @@ namespace PDFCoreLibrary
         /// <summary>
         /// Gets or creates a cached XFont for the given attributes.
         /// </summary>
-        private XFont GetFont(string family, double size, XFontStyle style)
+        private XFont GetFont(string family, double size, XFontStyleEx style)
         {
             // The size is rounded to three decimals in the key, so 8.4 and 8.4000001 share one
             // cached font instance.
@@ -1610,10 +1610,10 @@ namespace PDFCoreLibrary
                     // Cell text is always Arial here, whatever font the run or its style names.
                     // Only size, bold and italic come from the run, and a cell font size comes
                     // only from the run itself, not from styles.
-                    var font = new XFont("Arial", fontSize, XFontStyle.Regular);
-                    if (bold && italic) font = new XFont("Arial", fontSize, XFontStyle.BoldItalic);
-                    else if (bold) font = new XFont("Arial", fontSize, XFontStyle.Bold);
-                    else if (italic) font = new XFont("Arial", fontSize, XFontStyle.Italic);
+                    var font = new XFont("Arial", fontSize, XFontStyleEx.Regular);
+                    if (bold && italic) font = new XFont("Arial", fontSize, XFontStyleEx.BoldItalic);
+                    else if (bold) font = new XFont("Arial", fontSize, XFontStyleEx.Bold);
+                    else if (italic) font = new XFont("Arial", fontSize, XFontStyleEx.Italic);
 
                     XBrush brush = XBrushes.Black;
                     if (runProps?.Color != null && !string.IsNullOrEmpty(runProps.Color.Val))
