@@ -82,19 +82,19 @@ namespace PDFCoreLibrary
                     cy = EmuToPt(anchor.Extent.Cy);
 
                     // Resolve anchor position to page coordinates (approximation)
-                    double pageX = DefaultMargin;
-                    double pageY = DefaultMargin;
+                    double marginX = DefaultMargin;
+                    double marginY = DefaultMargin;
 
                     // Horizontal
                     var horiz = anchor.HorizontalPosition;
-                    x = pageX;
+                    x = marginX;
                     if (horiz != null)
                     {
                         // Offsets relative to the page start at 0. Every other relativeFrom value
                         // is treated as if it were relative to the 50 pt margin, which is only an
                         // approximation. For example, page with an offset of 635000 EMU gives x =
                         // 50 pt, while margin with the same offset gives x = 100 pt.
-                        double baseX = (horiz.RelativeFrom != null && horiz.RelativeFrom.HasValue && horiz.RelativeFrom.Value == Drawing.Wordprocessing.HorizontalRelativePositionValues.Page) ? 0.0 : pageX;
+                        double baseX = (horiz.RelativeFrom != null && horiz.RelativeFrom.HasValue && horiz.RelativeFrom.Value == Drawing.Wordprocessing.HorizontalRelativePositionValues.Page) ? 0.0 : marginX;
                         if (horiz.PositionOffset != null && !string.IsNullOrWhiteSpace(horiz.PositionOffset.Text))
                         {
                             // The offset text is in EMU. Text that does not parse as a long falls
@@ -113,10 +113,10 @@ namespace PDFCoreLibrary
 
                     // Vertical
                     var vert = anchor.VerticalPosition;
-                    y = pageY;
+                    y = marginY;
                     if (vert != null)
                     {
-                        double baseY = (vert.RelativeFrom != null && vert.RelativeFrom.HasValue && vert.RelativeFrom.Value == Drawing.Wordprocessing.VerticalRelativePositionValues.Page) ? 0.0 : pageY;
+                        double baseY = (vert.RelativeFrom != null && vert.RelativeFrom.HasValue && vert.RelativeFrom.Value == Drawing.Wordprocessing.VerticalRelativePositionValues.Page) ? 0.0 : marginY;
                         if (vert.PositionOffset != null && !string.IsNullOrWhiteSpace(vert.PositionOffset.Text))
                         {
                             if (long.TryParse(vert.PositionOffset.Text, out long emuY))
@@ -186,8 +186,8 @@ namespace PDFCoreLibrary
                 else
                 {
                     // fallback: try wordprocessingml.Text nodes
-                    var msTexts = containerForGraphic.Descendants<DocumentFormat.OpenXml.Wordprocessing.Text>().Select(t => t.Text).ToList();
-                    if (msTexts.Count > 0) fullText = string.Join("", msTexts).Trim();
+                    var runTexts = containerForGraphic.Descendants<DocumentFormat.OpenXml.Wordprocessing.Text>().Select(t => t.Text).ToList();
+                    if (runTexts.Count > 0) fullText = string.Join("", runTexts).Trim();
                 }
 
                 // Returning false when there is no visible text lets TryRenderShape go on to try
@@ -430,8 +430,8 @@ namespace PDFCoreLibrary
         private static XBrush BrushFromTextBody(Drawing.TextBody tb)
         {
             if (tb == null) return null;
-            var run = tb.Descendants<Drawing.RunProperties>().FirstOrDefault();
-            return BrushFromRunProps(run);
+            var rpr = tb.Descendants<Drawing.RunProperties>().FirstOrDefault();
+            return BrushFromRunProps(rpr);
         }
 
         private static XBrush BrushFromWordRun(OpenXmlElement container)

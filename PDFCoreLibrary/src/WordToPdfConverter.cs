@@ -212,7 +212,7 @@ namespace PDFCoreLibrary
             XFont boldItalicFont,
             XFont headingFont)
         {
-            string heading = IsHeading(paragraph) ? "heading" : string.Empty;
+            bool isHeading = IsHeading(paragraph);
             var pProps = paragraph.ParagraphProperties;
 
             double spacingBefore = DefaultParaSpacingBefore;
@@ -251,7 +251,7 @@ namespace PDFCoreLibrary
                 }
             }
 
-            var regularLineHeight = heading.Length > 0 ? headingFont.Height : regularFont.Height;
+            var regularLineHeight = isHeading ? headingFont.Height : regularFont.Height;
             var baseLineHeight = regularLineHeight * DefaultLineSpacingFactor;
             var leftMarginForParagraph = DefaultMargin + bulletIndent; // global padding + list indent
 
@@ -297,7 +297,7 @@ namespace PDFCoreLibrary
             if (!string.IsNullOrEmpty(listSymbol))
             {
                 XBrush symbolBrush = XBrushes.Black;
-                XFont symbolFont = heading.Length > 0 ? headingFont : regularFont;
+                XFont symbolFont = isHeading ? headingFont : regularFont;
 
                 var firstRun = paragraph.Elements<Run>().FirstOrDefault();
                 var runProps = firstRun?.RunProperties;
@@ -1009,30 +1009,30 @@ namespace PDFCoreLibrary
             double? paraFirstLine = null;
             double? paraHanging = null;
 
-            var indent1 = paragraph.ParagraphProperties?.Indentation;
-            if (indent1 != null)
+            var directIndent = paragraph.ParagraphProperties?.Indentation;
+            if (directIndent != null)
             {
-                if (!string.IsNullOrEmpty(indent1.Left?.Value)) paraLeft = ParseTwipsToPoints(indent1.Left!.Value!);
-                if (!string.IsNullOrEmpty(indent1.Right?.Value)) paraRight = ParseTwipsToPoints(indent1.Right!.Value!);
-                if (!string.IsNullOrEmpty(indent1.FirstLine?.Value)) paraFirstLine = ParseTwipsToPoints(indent1.FirstLine!.Value!);
-                if (!string.IsNullOrEmpty(indent1.Hanging?.Value)) paraHanging = ParseTwipsToPoints(indent1.Hanging!.Value!);
+                if (!string.IsNullOrEmpty(directIndent.Left?.Value)) paraLeft = ParseTwipsToPoints(directIndent.Left!.Value!);
+                if (!string.IsNullOrEmpty(directIndent.Right?.Value)) paraRight = ParseTwipsToPoints(directIndent.Right!.Value!);
+                if (!string.IsNullOrEmpty(directIndent.FirstLine?.Value)) paraFirstLine = ParseTwipsToPoints(directIndent.FirstLine!.Value!);
+                if (!string.IsNullOrEmpty(directIndent.Hanging?.Value)) paraHanging = ParseTwipsToPoints(directIndent.Hanging!.Value!);
             }
 
             // Styles are consulted only when the paragraph sets no indent attribute at all.
             // Setting just a right indent directly hides the style's left indent.
-            if (indent1 == null || (string.IsNullOrEmpty(indent1.Left?.Value) && string.IsNullOrEmpty(indent1.Right?.Value) && string.IsNullOrEmpty(indent1.FirstLine?.Value) && string.IsNullOrEmpty(indent1.Hanging?.Value)))
+            if (directIndent == null || (string.IsNullOrEmpty(directIndent.Left?.Value) && string.IsNullOrEmpty(directIndent.Right?.Value) && string.IsNullOrEmpty(directIndent.FirstLine?.Value) && string.IsNullOrEmpty(directIndent.Hanging?.Value)))
             {
                 var stylesPart = wordDoc.MainDocumentPart?.StyleDefinitionsPart;
                 var currentStyleId = paragraph.ParagraphProperties?.ParagraphStyleId?.Val?.Value;
                 if (stylesPart != null && currentStyleId != null)
                 {
-                    var safeChain = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    var visitedStyleIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     string? currentId = currentStyleId;
                     while (!string.IsNullOrEmpty(currentId))
                     {
                         // The visited set stops cycles in BasedOn chains, and the first style that
                         // supplies a value takes it.
-                        if (!safeChain.Add(currentId)) break;
+                        if (!visitedStyleIds.Add(currentId)) break;
                         var style = stylesPart.Styles.Elements<Style>().FirstOrDefault(s => (string?)s.StyleId == currentId);
                         var props = style?.StyleParagraphProperties;
                         var indent = props?.Indentation;
@@ -1067,11 +1067,11 @@ namespace PDFCoreLibrary
             var currentStyleId = paragraph.ParagraphProperties?.ParagraphStyleId?.Val?.Value;
             if (stylesPart == null || currentStyleId == null) return null;
 
-            var safeChain = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var visitedStyleIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             string? currentId = currentStyleId;
             while (!string.IsNullOrEmpty(currentId))
             {
-                if (!safeChain.Add(currentId)) break;
+                if (!visitedStyleIds.Add(currentId)) break;
                 var style = stylesPart.Styles.Elements<Style>().FirstOrDefault(s => (string?)s.StyleId == currentId);
                 var just = style?.StyleParagraphProperties?.Justification?.Val?.Value;
                 if (just != null) return just;
@@ -1125,11 +1125,11 @@ namespace PDFCoreLibrary
             var styleId = paragraph.ParagraphProperties?.ParagraphStyleId?.Val;
             if (styleId == null) return null;
 
-            var safeChain = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var visitedStyleIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             string? currentId = styleId;
             while (!string.IsNullOrEmpty(currentId))
             {
-                if (!safeChain.Add(currentId)) break;
+                if (!visitedStyleIds.Add(currentId)) break;
                 var style = stylesPart.Styles.Elements<Style>().FirstOrDefault(s => (string?)s.StyleId == currentId);
                 // The walk stops at the first style that has any run properties, even if the
                 // property the caller wants lives further up the chain.
@@ -1150,11 +1150,11 @@ namespace PDFCoreLibrary
             var styleId = run.RunProperties?.RunStyle?.Val;
             if (styleId == null) return null;
 
-            var safeChain = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var visitedStyleIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             string? currentId = styleId;
             while (!string.IsNullOrEmpty(currentId))
             {
-                if (!safeChain.Add(currentId)) break;
+                if (!visitedStyleIds.Add(currentId)) break;
                 var style = stylesPart.Styles.Elements<Style>().FirstOrDefault(s => (string?)s.StyleId == currentId);
                 if (style?.StyleRunProperties != null) return style.StyleRunProperties;
                 currentId = (string?)style?.BasedOn?.Val;
@@ -1247,11 +1247,11 @@ namespace PDFCoreLibrary
 
             var stylesPart = wordDoc.MainDocumentPart?.StyleDefinitionsPart;
             var styleId = paragraph.ParagraphProperties?.ParagraphStyleId?.Val?.Value;
-            var safeChain = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var visitedStyleIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             while (!string.IsNullOrEmpty(styleId) && stylesPart != null)
             {
-                if (safeChain.Contains(styleId)) break;
-                safeChain.Add(styleId);
+                if (visitedStyleIds.Contains(styleId)) break;
+                visitedStyleIds.Add(styleId);
                 var style = stylesPart.Styles?.Elements<Style>()
                     .FirstOrDefault(s => s.StyleId != null && s.StyleId.Value == styleId);
                 if (style == null) break;
@@ -1305,15 +1305,15 @@ namespace PDFCoreLibrary
         /// <summary>
         /// Draws the image referenced by a blip, sized from its drawing extent (or VML style), and returns the new Y position.
         /// </summary>
-        private double ProcessImage(A.Blip graphic, WordprocessingDocument wordDoc, ref PdfPage page, ref XGraphics gfx, ref double yPosition)
+        private double ProcessImage(A.Blip blip, WordprocessingDocument wordDoc, ref PdfPage page, ref XGraphics gfx, ref double yPosition)
         {
-            if (graphic == null || graphic.Embed == null) return yPosition;
+            if (blip == null || blip.Embed == null) return yPosition;
 
             try
             {
                 // A relationship that points to a part which is not an image throws
                 // InvalidCastException, and the catch below swallows it.
-                var imagePart = (ImagePart?)wordDoc.MainDocumentPart?.GetPartById(graphic.Embed.Value!);
+                var imagePart = (ImagePart?)wordDoc.MainDocumentPart?.GetPartById(blip.Embed.Value!);
                 if (imagePart == null) return yPosition;
 
                 using (var stream = imagePart.GetStream())
@@ -1330,7 +1330,7 @@ namespace PDFCoreLibrary
                     double height = width / ratio;
 
                     // Prefer the size stored in the drawing's extent (EMU)
-                    var drawing = graphic.Ancestors<DocumentFormat.OpenXml.Wordprocessing.Drawing>().FirstOrDefault();
+                    var drawing = blip.Ancestors<DocumentFormat.OpenXml.Wordprocessing.Drawing>().FirstOrDefault();
                     DW.Extent? extent = null;
                     if (drawing != null)
                     {
@@ -1372,7 +1372,7 @@ namespace PDFCoreLibrary
                     }
                     else
                     {
-                        var imageData = graphic.Ancestors<DocumentFormat.OpenXml.Vml.ImageData>().FirstOrDefault();
+                        var imageData = blip.Ancestors<DocumentFormat.OpenXml.Vml.ImageData>().FirstOrDefault();
                         if (imageData?.Parent is DocumentFormat.OpenXml.Vml.Shape shape)
                         {
                             string style = shape.Style?.Value ?? string.Empty;
