@@ -156,7 +156,7 @@ namespace PDFCoreLibrary
                 y = Math.Max(y, currentY);
 
                 // Fallback size if still zero
-                if (cx <= 0) cx = Math.Max(10, (gfx.PageSize.Width - 100));
+                if (cx <= 0) cx = Math.Max(10, gfx.PageSize.Width - 100);
                 // When the height is missing, it is set to twice the height of "Ag" in 24 pt
                 // Arial. This is roughly a two-line box for the default font, measured before the
                 // real font is known.
@@ -209,7 +209,7 @@ namespace PDFCoreLibrary
                     fontName = latin?.Typeface?.Value ?? fontName;
 
                     // FontSize (sz) is in hundredths (point*100)
-                    fontSizePt = ((rpr.FontSize?.Value) ?? 2400) / 100.0;
+                    fontSizePt = (rpr.FontSize?.Value ?? 2400) / 100.0;
 
                     bold = rpr.Bold?.Value ?? false;
                     italic = rpr.Italic?.Value ?? false;
@@ -217,19 +217,19 @@ namespace PDFCoreLibrary
                 else
                 {
                     // fallback to WordprocessingML Run properties
-                    var docRun = (containerForGraphic?.Descendants<DocumentFormat.OpenXml.Wordprocessing.Run>().FirstOrDefault());
+                    var docRun = containerForGraphic?.Descendants<DocumentFormat.OpenXml.Wordprocessing.Run>().FirstOrDefault();
                     var docRunProps = docRun?.RunProperties;
                     if (docRunProps != null)
                     {
                         fontName = docRunProps.RunFonts?.Ascii?.Value ?? docRunProps.RunFonts?.HighAnsi?.Value ?? fontName;
                         // The Wordprocessing sz value is in half-points, so "48" gives 24 pt. A
                         // value that does not parse leaves the 24 pt default in place.
-                        if (docRunProps.FontSize != null && double.TryParse((string)docRunProps.FontSize.Val, out double fs))
+                        if (docRunProps.FontSize != null && double.TryParse(docRunProps.FontSize.Val, out double fs))
                             fontSizePt = fs / 2.0;
                         // The mere presence of a b or bCs element counts as bold, even when its
                         // value is false.
-                        bold = docRunProps.Bold != null || (docRunProps.BoldComplexScript != null);
-                        italic = docRunProps.Italic != null || (docRunProps.ItalicComplexScript != null);
+                        bold = docRunProps.Bold != null || docRunProps.BoldComplexScript != null;
+                        italic = docRunProps.Italic != null || docRunProps.ItalicComplexScript != null;
                     }
                 }
 
@@ -389,8 +389,7 @@ namespace PDFCoreLibrary
                 gfx.Restore(state);
 
                 // inline drawings and anchored drawings that are not behind text move currentY below drawn content
-                var anchorEnc = anchor;
-                bool anchorBehind = anchorEnc != null && anchorEnc.BehindDoc != null && anchorEnc.BehindDoc.HasValue && anchorEnc.BehindDoc.Value;
+                bool anchorBehind = anchor != null && anchor.BehindDoc != null && anchor.BehindDoc.HasValue && anchor.BehindDoc.Value;
                 // Any drawing not drawn behind text pushes currentY below the shape, whatever its
                 // wrap mode, so the next text starts under it.
                 if (!anchorBehind)
@@ -443,7 +442,7 @@ namespace PDFCoreLibrary
             {
                 try
                 {
-                    string hex = (string)rPr.Color.Val;
+                    string hex = rPr.Color.Val;
                     // w:color values are bare hex strings such as "FF0000", so a '#' is added for
                     // ColorTranslator. Values that fail to parse give null, so the next colour
                     // source is tried.

@@ -230,7 +230,6 @@ namespace PDFCoreLibrary
             string listSymbol = "";
             double bulletIndent = 0;
             NumberingLevelInfo? levelInfo = null;
-            var numProps = pProps?.NumberingProperties;
 
             if (IsListItem(paragraph, numberingDefinitions, wordDoc))
             {
@@ -260,11 +259,8 @@ namespace PDFCoreLibrary
             double contentLeft = textLeft;
 
             // Apply paragraph indentation
-            var (indentLeft, indentRight, firstLine, hanging) = GetEffectiveIndentation(paragraph, wordDoc);
-            
-            double paraLeft = indentLeft;
-            double paraRight = indentRight;
-            
+            var (paraLeft, paraRight, firstLine, hanging) = GetEffectiveIndentation(paragraph, wordDoc);
+
             // The right edge is measured from the page's left edge, giving page width minus margin
             // minus right indent. On a 595 pt page with no right indent, text may run up to x =
             // 545.
@@ -389,8 +385,6 @@ namespace PDFCoreLibrary
                 updatedX = textLeft;
             }
 
-            updatedX = textLeft;
-
             // Draw paragraph-level borders (top/bottom)
             var (pTop, pBottom) = GetEffectiveParagraphBorders(paragraph, wordDoc);
 
@@ -463,7 +457,7 @@ namespace PDFCoreLibrary
                         // PDF's bottom-up space. For example, on an 842 pt page, a baseline at y =
                         // 100 becomes 742, and the box spans from just below it (the descent) up
                         // one font height, over the drawn text.
-                        double adjustedY = page.Height.Point - (updatedY); // PDF coordinates are bottom-up
+                        double adjustedY = page.Height.Point - updatedY; // PDF coordinates are bottom-up
                         XRect linkRect = new XRect(updatedX, adjustedY - ApproxDescent(font), size.Width, font.Height);
 
                         PdfRectangle rect = new PdfRectangle(linkRect);
