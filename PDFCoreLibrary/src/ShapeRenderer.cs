@@ -20,7 +20,7 @@ namespace PDFCoreLibrary
         /// </summary>
         public static bool TryRenderShape(DocumentFormat.OpenXml.Wordprocessing.Run run, WordprocessingDocument wordDoc, ref PdfPage page, ref XGraphics gfx, ref double currentY, double textLeft)
         {
-            // 1) Check VML: <v:shape>; one that holds <v:imagedata> is a picture, which the converter draws
+            // Check VML: <v:shape>; one that holds <v:imagedata> is a picture, which the converter draws
             var vShape = run.Descendants<DocumentFormat.OpenXml.Vml.Shape>().FirstOrDefault(s => !s.Elements<ImageData>().Any()); // VML Shape
             if (vShape != null)
             {
@@ -28,7 +28,7 @@ namespace PDFCoreLibrary
                 return true;
             }
 
-            // 2) Check DrawingML: <a:prstGeom> (inside <wps:wsp>)
+            // Check DrawingML: <a:prstGeom> (inside <wps:wsp>)
             var dmlShape = run.Descendants<DocumentFormat.OpenXml.Office2010.Word.DrawingShape.WordprocessingShape>().FirstOrDefault();
             if (dmlShape != null)
             {
@@ -46,7 +46,7 @@ namespace PDFCoreLibrary
             // ending in "pt" are read, so "2in" or "100px" keep the default.
             double width = 80, height = 80;
 
-            // (a) Determine dimension from style e.g. "width:114pt;height:51.9pt;"
+            // Determine dimension from style e.g. "width:114pt;height:51.9pt;"
             var styleVal = vShape.Style?.Value ?? "";
             var parts = styleVal.Split(';');
             foreach (var p in parts)
@@ -69,8 +69,7 @@ namespace PDFCoreLibrary
                 }
             }
 
-            // (b) fill / stroke: first check the attributes fillcolor / strokecolor; if empty, look at the style
-            // 1) fill
+            // Fill and stroke: first check the attributes fillcolor / strokecolor; if empty, look at the style
             string fillVal = vShape.FillColor;
             if (string.IsNullOrEmpty(fillVal))
             {
@@ -98,7 +97,7 @@ namespace PDFCoreLibrary
             if (string.IsNullOrEmpty(fillVal))
                 fillVal = "#ADD8E6"; // default fallback
 
-            // 2) stroke
+            // Stroke
             string strokeVal = vShape.StrokeColor;
             if (string.IsNullOrEmpty(strokeVal))
             {
@@ -125,7 +124,7 @@ namespace PDFCoreLibrary
             var fillColor = ColorFromHex(fillVal, XColors.LightBlue);
             var strokeColor = ColorFromHex(strokeVal, XColors.Black);
 
-            // (c) Identify the shape type: external reference or inline?
+            // Identify the shape type: external reference or inline?
             var shapeTypeSpt = ResolveVmlShapeType(vShape, wordDoc);
             // An empty or unknown spt draws a rectangle, so a missing or unresolved shapetype
             // still produces output.

@@ -92,7 +92,7 @@ namespace PDFCoreLibrary
             var gfx = XGraphics.FromPdfPage(page);
             var textFormatter = new XTextFormatter(gfx);
 
-            // Default fonts – variety helps show that styles work
+            // Default fonts
             var regularFont = new XFont("Arial", 12, XFontStyleEx.Regular);
             var boldFont = new XFont("Arial", 12, XFontStyleEx.Bold);
             var italicFont = new XFont("Arial", 12, XFontStyleEx.Italic);
@@ -509,7 +509,7 @@ namespace PDFCoreLibrary
                 var text = run.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Text>()?.Text;
                 if (!string.IsNullOrEmpty(text))
                 {
-                    // Enhanced run properties with better fallbacks
+                    // Run properties, with fallbacks to the run style and the paragraph style
                     var runProps = run.RunProperties;
                     bool bold = runProps?.Bold != null || runProps?.BoldComplexScript != null;
                     bool italic = runProps?.Italic != null || runProps?.ItalicComplexScript != null;
@@ -1920,7 +1920,7 @@ namespace PDFCoreLibrary
             public DocumentFormat.OpenXml.Wordprocessing.NumberFormatValues NumberFormat { get; set; } = DocumentFormat.OpenXml.Wordprocessing.NumberFormatValues.Bullet;
             public int Indent { get; set; } = 0;
 
-            // Enhanced symbol properties
+            // Symbol properties
             public string? SymbolFontFamily { get; set; }
             public double? SymbolFontSizePt { get; set; }
             public string? SymbolColorHex { get; set; }
